@@ -39,9 +39,9 @@ namespace NSecurity.Providers
                 // subjects shows up once per subject, and duplicate subjects repeat their rules.
                 // An empty subject list returns an empty result.
                 var entries = Entries.FindAll(e =>
-                    e.Securable.Equals(securable) &&
-                    e.Verb.Equals(verb) &&
-                    e.Subject.Equals(subject)
+                    e.Securable.Equals(AccessControlEntry.SecurableToString(securable)) &&
+                    e.Verb.Equals(AccessControlEntry.VerbToString(verb)) &&
+                    e.Subject.Equals(AccessControlEntry.SubjectToString(subject))
                     );
 
                 foundEntries.AddRange(entries);
