@@ -19,8 +19,8 @@ namespace NSecurity
     public class AccessControlService<TSecurable, TVerb, TSubject> where TSecurable : class where TVerb : class where TSubject : class
     {
         /// <summary>
-        /// The lazy Instance getter takes no lock, so concurrent first calls may each construct a
-        /// service; LoadProviders still runs only once.
+        /// The lazy Instance getter builds the service under a lock, so concurrent first calls get
+        /// the same service.
         /// </summary>
         static AccessControlService<TSecurable, TVerb, TSubject> instance;
         private static readonly object Lock = new object();
@@ -29,9 +29,8 @@ namespace NSecurity
         /// </summary>
         public AccessControlService()
         {
-            // Setting this static property in the constructor overwrites any value assigned
-            // earlier.
-            SectionName = "nsecurity";
+            // A section name assigned before the first service is built is kept.
+            SectionName = SectionName ?? "nsecurity";
             LoadProviders();
         }
 
@@ -44,8 +43,11 @@ namespace NSecurity
         {
             get
             {
-                return instance ??
-                       (instance = new AccessControlService<TSecurable, TVerb, TSubject>());
+                lock (Lock)
+                {
+                    return instance ??
+                           (instance = new AccessControlService<TSecurable, TVerb, TSubject>());
+                }
             }
         }
 

@@ -14,17 +14,29 @@ namespace NSecurity.Providers
         where TSubject : class
     {
         string filename;
+        static readonly Dictionary<Tuple<string, Type>, XmlSerializer> serializers = new Dictionary<Tuple<string, Type>, XmlSerializer>();
         public override string Description { get { return "XML Access Control Provider"; } }
         public string FileName { get { return filename; } set { filename = value; } }
 
         /// <summary>
-        /// Creates an XmlSerializer for our XML file but set custom root element name.
+        /// Creates an XmlSerializer for our XML file but set custom root element name, once for each
+        /// root and type: every serializer made with overrides builds an assembly that is never unloaded.
         /// </summary>
         /// <param name="root">Custom root element name.</param>
         /// <param name="type">Custom type.</param>
         /// <returns>XmlSerializer for our XML file with custom root element name.</returns>
         public XmlSerializer CreateSerializer(string root, Type type)
         {
+            var key = Tuple.Create(root, type);
+            lock (serializers)
+            {
+                XmlSerializer cached;
+                if (serializers.TryGetValue(key, out cached))
+                {
+                    return cached;
+                }
+            }
+
             XmlAttributes xmlAttributes = new XmlAttributes();
             xmlAttributes.XmlRoot = new XmlRootAttribute() { ElementName = root };
 
@@ -32,6 +44,10 @@ namespace NSecurity.Providers
             xmlOverrides.Add(type, xmlAttributes);
 
             XmlSerializer xmlSerializer = new XmlSerializer(type, xmlOverrides);
+            lock (serializers)
+            {
+                serializers[key] = xmlSerializer;
+            }
             return xmlSerializer; // Return XmlSerializer object.
         }
 
@@ -70,11 +86,11 @@ namespace NSecurity.Providers
             {
                 try
                 {
-                    // Any read failure, such as a missing file, keeps the current rules and
-                    // returns quietly, so the first run starts from an empty set.
+                    // A missing file keeps the current rules and returns quietly, so the first run
+                    // starts from an empty set; a file that exists but cannot be read throws.
                     entries = File.ReadAllText(FileName);
                 }
-                catch
+                catch (Exception) when (!File.Exists(FileName))
                 {
                     return;
                 }

@@ -171,8 +171,14 @@ namespace NSecurity.Tests
             Assert.Equal("<ace securable=\"root\" verb=\"read\" subject=\"admins\" access=\"Allow\" />",
                 acl.Elements().Single().ToString());
             Assert.True(InDomain("xml", () => Answer(Service.IsAllowed(Root, Read, Admins))));
+            using (File.Open("acl.xml", FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.ThrowsAny<IOException>(() => InDomain("xml", () => Answer(Service.IsAllowed(Root, Read, Admins))));
+            }
 
+            var assemblies = AppDomain.CurrentDomain.GetAssemblies().Length;
             Service.Provider.LoadAccessControl("<acl><ace securable=\"root\" verb=\"write\" subject=\"admins\" access=\"Allow\" /></acl>");
+            Assert.Equal(assemblies, AppDomain.CurrentDomain.GetAssemblies().Length);
             Assert.False(Service.IsAllowed(Root, Read, Admins));
             Assert.True(Service.IsAllowed(Root, new Verb("write"), Admins));
         }
