@@ -30,25 +30,20 @@ namespace NSecurity.Providers
             var key = Tuple.Create(root, type);
             lock (serializers)
             {
-                XmlSerializer cached;
-                if (serializers.TryGetValue(key, out cached))
+                XmlSerializer xmlSerializer;
+                if (!serializers.TryGetValue(key, out xmlSerializer))
                 {
-                    return cached;
+                    XmlAttributes xmlAttributes = new XmlAttributes();
+                    xmlAttributes.XmlRoot = new XmlRootAttribute() { ElementName = root };
+
+                    XmlAttributeOverrides xmlOverrides = new XmlAttributeOverrides();
+                    xmlOverrides.Add(type, xmlAttributes);
+
+                    xmlSerializer = new XmlSerializer(type, xmlOverrides);
+                    serializers[key] = xmlSerializer;
                 }
+                return xmlSerializer; // Return XmlSerializer object.
             }
-
-            XmlAttributes xmlAttributes = new XmlAttributes();
-            xmlAttributes.XmlRoot = new XmlRootAttribute() { ElementName = root };
-
-            XmlAttributeOverrides xmlOverrides = new XmlAttributeOverrides();
-            xmlOverrides.Add(type, xmlAttributes);
-
-            XmlSerializer xmlSerializer = new XmlSerializer(type, xmlOverrides);
-            lock (serializers)
-            {
-                serializers[key] = xmlSerializer;
-            }
-            return xmlSerializer; // Return XmlSerializer object.
         }
 
         public override void Initialize(string name, NameValueCollection config)
