@@ -8,8 +8,8 @@ using System.Xml.Serialization;
 
 namespace NSecurity.Providers
 {
-    public class AccessControlXmlProvider<TSecurity, TVerb, TSubject> : AccessControlMemoryProvider<TSecurity, TVerb, TSubject>
-        where TSecurity : class
+    public class AccessControlXmlProvider<TSecurable, TVerb, TSubject> : AccessControlMemoryProvider<TSecurable, TVerb, TSubject>
+        where TSecurable : class
         where TVerb : class
         where TSubject : class
     {
