@@ -98,7 +98,7 @@ namespace NSecurity
         /// </summary>
         public bool IsAllowed(TSecurable securable, TVerb verb, TSubject subject)
         {
-            var aces = GetAccessControlEnties(securable, verb, subject).ToArray();
+            var aces = GetAccessControlEntries(securable, verb, subject).ToArray();
 
             // Requires at least one entry and no Deny: with no entries the answer is false, and
             // one Deny among many Allows also gives false.
@@ -107,7 +107,7 @@ namespace NSecurity
             return isAllowed;
         }
 
-        private IEnumerable<AccessControlEntry> GetAccessControlEnties(TSecurable securable, TVerb verb, TSubject subject)
+        private IEnumerable<AccessControlEntry> GetAccessControlEntries(TSecurable securable, TVerb verb, TSubject subject)
         {
             // The subject comes first, then its roles, and all are looked up together, so a Deny
             // on a role overrides an Allow on the user.
