@@ -41,10 +41,8 @@ namespace NSecurity
         public static AccessControlEntry Create<TSecurable, TVerb, TSubject>(
             TSecurable securable, TVerb verb, TSubject subject, AccessType accessType)
         {
-            var entry = new AccessControlEntry(
+            return new AccessControlEntry(
                 SecurableToString(securable), VerbToString(verb), SubjectToString(subject), accessType);
-
-            return entry;
         }
 
         /// <summary>
@@ -53,52 +51,43 @@ namespace NSecurity
         /// </summary>
         public static string SubjectToString<TSubject>(TSubject subject)
         {
-            var subjectString = string.Empty;
             if (subject is ISubject)
             {
-                subjectString = (subject as ISubject).Name;
+                return (subject as ISubject).Name;
 
             }
             else
             {
                 // A null subject throws NullReferenceException here; the same holds for the verb
                 // and securable helpers.
-                subjectString = subject.ToString();
+                return subject.ToString();
             }
-
-            return subjectString;
         }
 
         public static string VerbToString<TVerb>(TVerb verb)
         {
-            var verbString = string.Empty;
             if (verb is IVerb)
             {
-                verbString = (verb as IVerb).Name;
+                return (verb as IVerb).Name;
 
             }
             else
             {
-                verbString = verb.ToString();
+                return verb.ToString();
             }
-
-            return verbString;
         }
 
         public static string SecurableToString<TSecurable>(TSecurable securable)
         {
-            var securableString = string.Empty;
             if (securable is ISecurable)
             {
-                securableString = (securable as ISecurable).Name;
+                return (securable as ISecurable).Name;
 
             }
             else
             {
-                securableString = securable.ToString();
+                return securable.ToString();
             }
-
-            return securableString;
         }
     }
 }

@@ -86,8 +86,7 @@ namespace NSecurity
             config.Remove(propertyName);
             value = setUp != null ? setUp(value) : value;
             // A missing key with no setUp gives null; for a value type T this conversion throws.
-            var typeValue = (T)Convert.ChangeType(value, typeof(T));
-            return typeValue;
+            return (T)Convert.ChangeType(value, typeof(T));
         }
 
     }

@@ -102,9 +102,7 @@ namespace NSecurity
 
             // Requires at least one entry and no Deny: with no entries the answer is false, and
             // one Deny among many Allows also gives false.
-            var isAllowed = aces.Length != 0 && aces.All(ace => ace.AccessType == AccessType.Allow);
-
-            return isAllowed;
+            return aces.Length != 0 && aces.All(ace => ace.AccessType == AccessType.Allow);
         }
 
         private IEnumerable<AccessControlEntry> GetAccessControlEntries(TSecurable securable, TVerb verb, TSubject subject)
@@ -118,9 +116,7 @@ namespace NSecurity
                 subjects.AddRange(roles);
             }
 
-            var aces = GetAccessControlEntriesInternal(securable, verb, subjects);
-
-            return aces;
+            return GetAccessControlEntriesInternal(securable, verb, subjects);
         }
 
         private IEnumerable<AccessControlEntry> GetAccessControlEntriesInternal(TSecurable securable, TVerb verb, IEnumerable<TSubject> subjects)
